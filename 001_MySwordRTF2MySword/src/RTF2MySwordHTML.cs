@@ -126,7 +126,7 @@ Rev";
         private Regex fontColorPat = new Regex(@"\\cf(\d+)(.*?)((\\par )?\\plain )", RegexOptions.Singleline);
         private Regex backColorPat = new Regex(@"\\chcbpat(\d+)(.*?)((\\par )?\\plain )", RegexOptions.Singleline);
         private Regex tblColorPat = new Regex(@"\\red(\d+)\\green(\d+)\\blue(\d+);", RegexOptions.Singleline);
-        private Regex tableCleanerpat1 = new Regex(@"(</tr>\s*)([^/]+?)(<tr><td>)");
+        private Regex tableCleanerpat1 = new Regex(@"(</tr>\s*)([^/]*?)(<tr><td>)");
         private Regex tableCleanerpat2 = new Regex(@"(<tr>)([^/]+?)(<td>)");
         private Regex tableCleanerpat3 = new Regex(@"(</td>)([^/]+?)(<td>)");
         private Regex tableCleanerpat4 = new Regex(@"((</td><td>)+)((</span>|</em>|</strong>)+)");

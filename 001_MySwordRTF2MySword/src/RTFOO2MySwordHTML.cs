@@ -134,7 +134,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 				{
 					// A second attempt writes to another file name, for when the first file cannot
 					// be written.
-					if (attempts < 1) tempFilename = tempFolder + @"\rtf.rtf"; else tempFilename = tempFolder + @"\rtf1.rtf";
+					if (attempts < 1) tempFilename = Path.Combine(tempFolder, "rtf.rtf"); else tempFilename = Path.Combine(tempFolder, "rtf1.rtf");
 					File.WriteAllText(tempFilename, rtf);
 				}
 				catch (Exception ex)
@@ -156,7 +156,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 				textDoc = desktop.LoadComponentFromFile<TextDocument>(rtfpath, "_blank", FrameSearchFlag.None, true);
 				var property = new[] { ServiceManager.Instance.CoreReflection.CreateProperty("Overwrite", true),
 					ServiceManager.Instance.CoreReflection.CreateProperty("FilterName", "HTML (StarWriter)") };
-				rtfpath = Path.GetFullPath(tempFolder + @"\html.html");
+				rtfpath = Path.GetFullPath(Path.Combine(tempFolder, "html.html"));
 				for (int attempts = 0; attempts <= MaxRetrySaveHTML; attempts++)
 				{
 					try
@@ -318,7 +318,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 				string src = m.Groups[1].Value;
 				string attr = m.Groups[2].Value;
 
-				byte[] bytes = File.ReadAllBytes(tempFolder + "\\" + src);
+				byte[] bytes = File.ReadAllBytes(Path.Combine(tempFolder, src));
 				string destFilename = src;
 				pos = destFilename.LastIndexOf('.');
 				if (pos > 0)

@@ -74,7 +74,7 @@ class TheWordBible2MySword
         
         string biblebase = "biblebase.sqlite";
         if (!File.Exists(biblebase))
-            biblebase = AssemblyDirectory+"\\"+biblebase;
+            biblebase = Path.Combine(AssemblyDirectory, biblebase);
         
         // The output name is cut at the first dot of the file name, not the directory, so
         // "dir.v2/kjv.ont" becomes "dir.v2/kjv.bbl.mybible". A file name without a dot makes

@@ -40,12 +40,12 @@ namespace TheWordBook2MySword
 
         public TheWordBook2MySword(string file)
         {
-            // The output name is the input path cut at the first dot after the last backslash, so
+            // The output name is the input path cut at the first dot after the last (back)slash, so
             // "C:\m\abc.gbk.twm" becomes "C:\m\abc" and the output is "C:\m\abc.bok.mybible". A
             // file name without a dot makes IndexOf return -1 and Substring throw, so input names
             // must contain a dot.
             string fn = file.Substring(0, file.IndexOf(
-				'.', file.LastIndexOf('\\') + 1));
+				'.', file.LastIndexOfAny(new[] { '\\', '/' }) + 1));
             string outFile = fn;
             outFile += ".bok.mybible";
             // The output file is removed first because the CREATE TABLE and CREATE UNIQUE INDEX
@@ -129,7 +129,7 @@ namespace TheWordBook2MySword
             // TheWordIdMap.txt may be provided by the user to map the long TheWord id names into short MyBible id names
             Dictionary <string,string> twIdMap = new Dictionary<string,string>();
             string twIdMapFile = "";
-            int lastbackslash = file.LastIndexOf('\\');
+            int lastbackslash = file.LastIndexOfAny(new[] { '\\', '/' });
             if (lastbackslash > 0)  
                 twIdMapFile = file.Substring(0,lastbackslash+1);
             twIdMapFile += "TheWordIdMap.txt";
@@ -338,7 +338,7 @@ namespace TheWordBook2MySword
                     entryBlob = entries[0].blob;
                     if (entryBlob != null)
                     {
-                        entryContent = convRTF2MySword.ConvertBlob2MySword(entryBlob, contentType);
+                        entryContent = convRTF2MySword.ConvertBlob2MySword(entryBlob, topicContentType);
                         entries[0].content = entryContent;
                     }
                     else
@@ -437,7 +437,7 @@ namespace TheWordBook2MySword
                                 if (!extmods.TryGetValue(module, out extmod)) {
                                     var conn = new SqliteConnection();
                                     string modFile = "";
-                                    int lastbackslash = file.LastIndexOf('\\');
+                                    int lastbackslash = file.LastIndexOfAny(new[] { '\\', '/' });
                                     if (lastbackslash>0)
                                         modFile = file.Substring(0,lastbackslash+1);
                                     if (twIdMap.ContainsKey(module)) {

@@ -97,7 +97,7 @@ namespace MySword.TheWordDictionary2MySword
                 .AddJsonFile("appsettings.json")
                 .Build();
 
-            bool dumpFonts = iniConfig.GetValue<string>("Fonts")!=null;
+            bool dumpFonts = iniConfig.GetValue<string>("Dictionary:Fonts")!=null;
 
             command.CommandText = @"select subject, data, content_type, cast(data as blob), rel_order
                 from topics t inner join content c on t.id=c.topic_id
@@ -120,7 +120,7 @@ namespace MySword.TheWordDictionary2MySword
             // extension or directory or extension (xxx.twm or xxx.dictmod) and second is the full path
             var twIdMap = new Dictionary<string, string>();
             var filepath = "";
-            var idx= file.LastIndexOf('\\');
+            var idx= file.LastIndexOfAny(new[] { '\\', '/' });
             if (idx>0) filepath = file.Substring(0, idx + 1);
             filepath += "TheWordIdMap.txt";
             if (File.Exists(filepath))
@@ -342,7 +342,7 @@ namespace MySword.TheWordDictionary2MySword
                     if (blob != null)
                     {
                         // Image entry, 'jpg' or 'png'
-                        content = rtf2html.ConvertBlob2MySword(blob, contentType);
+                        content = rtf2html.ConvertBlob2MySword(blob, contentType2);
                         entries[0].content = content;
                     }
                     else
@@ -447,7 +447,7 @@ namespace MySword.TheWordDictionary2MySword
                                     // Not cached, create reference and cache it
                                     SqliteConnection tc = new SqliteConnection();
                                     string filepath = "";
-                                    var idx2 = file.LastIndexOf('\\');
+                                    var idx2 = file.LastIndexOfAny(new[] { '\\', '/' });
                                     if (idx2 > 0) filepath = file.Substring(0, idx2 + 1);
 
                                     // Handle references without extension, use map if available
@@ -841,7 +841,7 @@ namespace MySword.TheWordDictionary2MySword
             if (dumpFonts)
             {
                 String fontinfo = "";
-                foreach (var cls in iniConfig.GetValue<string>("FontClasses").Split(','))
+                foreach (var cls in iniConfig.GetValue<string>("Dictionary:FontClasses").Split(','))
                 {
                     if (fontinfo.Length > 0)
                         fontinfo += "\n";
