@@ -114,6 +114,8 @@ namespace MySword.RTF2MySword {
               // Hot-Spots
               text = text.Substring(0, p);
             }
+            // the text line's own line break is no part of the text
+            if (text.EndsWith("\r\n")) text = text.Substring(0, text.Length - 2);
             var paraIndex = Convert.ToInt32(attribs[3]);
             var numIndex = Convert.ToInt32(attribs[2]);
             // Bit 4 of attribs[3] marks a line break inside the current paragraph rather than a

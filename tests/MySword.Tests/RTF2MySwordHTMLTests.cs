@@ -1,4 +1,3 @@
-using System.Text;
 using MySword.RTF2MySword;
 using NUnit.Framework;
 
@@ -6,12 +5,6 @@ namespace MySword.Tests
 {
     public class RTF2MySwordHTMLTests
     {
-        [OneTimeSetUp]
-        public void RegisterCodePages()
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
-
         static string Convert(string rtf)
         {
             var converter = new RTF2MySwordHTML("Semitic Early,Semitic Modern,Semitic Middle", "semear,semmod,semmid");
