@@ -87,5 +87,29 @@ namespace MySword.Tests
             Assert.That(Modules.Rows(output, "select content from journal").Single()[0], Is.EqualTo("<p style='text-align:center'>Centred <strong>bold</strong>" +
                 "<br/>next line <span style='color:#FF0000'>red</span></p><ul><li>item</li></ul><p>See <a class='bible' href='#b43.3.16'>John 3:16</a></p>"));
         }
+
+        [TestCase(1)]
+        [TestCase(3)]
+        public void ConvertsThroughOfficeSuite(int groupCount)
+        {
+            Modules.Settings(settings =>
+            {
+                settings["RTF2HTMLViaOpenOffice"]["Enabled"] = true;
+                settings["RTF2HTMLViaOpenOffice"]["GroupCount"] = groupCount;
+            });
+            const string colours = @"{\rtf1{\colortbl;\red0\green0\blue0;\red0\green0\blue255;}";
+
+            var output = Convert(Config,
+                new Topic(1, "One", colours + @"\pard One {\cf2 blue}\par}"),
+                new Topic(2, "Two", colours + @"\pard Two {\field{\*\fldinst HYPERLINK ""tw://[self]?tid=1""}{\fldrslt first}}\par}"),
+                new Topic(3, "Three", colours + @"\pard Three\par}"));
+
+            var journal = Modules.Rows(output, "select content from journal order by relativeorder").Select(row => (string)row[0]).ToArray();
+            Assert.That(journal, Has.Length.EqualTo(3));
+            Assert.That(journal[0], Does.Match(@"^<p[^>]*>\s*One <span class='_0000ff'>blue</span></p>\s*$"));
+            Assert.That(journal[1], Does.Match(@"^<p[^>]*>\s*Two <a class='dict' href='#j One'>first</a></p>\s*$"));
+            Assert.That(journal[2], Does.Match(@"^<p[^>]*>\s*Three</p>\s*$"));
+            Assert.That(Modules.Rows(output, "select customcss from details").Single()[0], Is.EqualTo("._0000ff{color:#0000ff;}\n"));
+        }
     }
 }

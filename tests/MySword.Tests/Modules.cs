@@ -26,7 +26,7 @@ namespace MySword.Tests
 
         public static string NewFolder()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "mysword-tests", Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "mysword.tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
