@@ -220,7 +220,7 @@ namespace MySword.TheWordDictionary2MySword
             }
 
             var removeEmptyAnchorAndMPrefix = new Regex(@"^(</[a-z]+>\s*)*(<p[^>]*>\s*(<br/?>\s*)*</p>\s*)*", RegexOptions.IgnoreCase);
-            var removeEmptyParaAtAnchorEnd = new Regex(@"(<p[^>]*>(<br/?>|\s)*\s*</p>\s*)*(<[a-z][^>]*>\s*)*$", RegexOptions.IgnoreCase);
+            var removeEmptyParaAtAnchorEnd = new Regex(@"(<p[^>]*>(<br/?>|\s)*\s*</p>\s*)*(<[a-z][^>]*(?<!/)>\s*)*$", RegexOptions.IgnoreCase);
 
             int entryprocessed = 0;
             var entrieswithduplicates = new HashSet<string>();

@@ -4,12 +4,11 @@ using NUnit.Framework;
 
 namespace MySword.Tests
 {
-    public class BibleTests
+    public class BibleTests : ModuleTests
     {
         [Test]
         public void ConvertsNewTestamentWithDetails()
         {
-            var folder = Modules.NewFolder();
             var verses = Enumerable.Range(1, 7957).Select(n => "Verse " + n).ToArray();
             verses[0] = "The book of the <font color='#ff0000'>generation</font> of Jesus Christ";
             var file = Path.Combine(folder, "kjv.nt");
@@ -33,7 +32,6 @@ namespace MySword.Tests
         [Test]
         public void RefusesEncryptedBible()
         {
-            var folder = Modules.NewFolder();
             var file = Path.Combine(folder, "kjv.ntx");
             File.WriteAllText(file, "secret");
 

@@ -6,24 +6,10 @@ using NUnit.Framework;
 
 namespace MySword.Tests
 {
-    public class BookTests
+    public class BookTests : ModuleTests
     {
         const string Config = "content.type=rtf\ntitle=Test Book\nabbrev=TB\nversion.major=1\nversion.minor=2\nlang=english\n";
         static readonly byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
-        string folder;
-
-        [SetUp]
-        public void NewFolder()
-        {
-            folder = Modules.NewFolder();
-        }
-
-        [TearDown]
-        public void DefaultSettings()
-        {
-            Modules.DefaultSettings();
-        }
-
         string Convert(string config, params Topic[] topics)
         {
             var file = Modules.Create(Path.Combine(folder, "test.gbk.twm"), config, topics);

@@ -4,28 +4,15 @@ using NUnit.Framework;
 
 namespace MySword.Tests
 {
-    public class DictionaryTests
+    public class DictionaryTests : ModuleTests
     {
         const string Config = "content.type=rtf\ntitle=Test Dictionary\nabbrev=TD\nversion.major=3\n";
         static readonly Topic[] topics = {
             new Topic(1, "Alpha", @"{\rtf1 First {\b meaning}\par}"),
             new Topic(2, "Alpha", @"{\rtf1 Second meaning\par}"),
             new Topic(3, "Beta", @"{\rtf1 See {\field{\*\fldinst HYPERLINK ""tw://[self]?tid=1""}{\fldrslt alpha}}\par}"),
-            new Topic(4, "Gamma", "meta=_twmgc_\r\ntype=link\r\nid=3") };
-        string folder;
-
-        [SetUp]
-        public void NewFolder()
-        {
-            folder = Modules.NewFolder();
-        }
-
-        [TearDown]
-        public void DefaultSettings()
-        {
-            Modules.DefaultSettings();
-        }
-
+            new Topic(4, "Gamma", "meta=_twmgc_\r\ntype=link\r\nid=3"),
+            new Topic(5, "Picture", new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, "jpg") };
         string Convert(string config, params Topic[] topics)
         {
             var file = Modules.Create(Path.Combine(folder, "test.dct.twm"), config, topics);
@@ -42,7 +29,9 @@ namespace MySword.Tests
             Assert.That(words, Is.EqualTo(new[] {
                 new object[] { "Alpha", "<p>First <strong>meaning</strong></p><hr><p>Second meaning</p>" },
                 new object[] { "Beta", "<p>See <a class='dict' href='#dAlpha'>alpha</a></p>" },
-                new object[] { "Gamma", "<p><a class='dict expand' href='dBeta'>Beta</a></p>" } }));
+                new object[] { "Gamma", "<p><a class='dict expand' href='dBeta'>Beta</a></p>" },
+                new object[] { "Picture", "<img src='1.jpg'/>" } }));
+            Assert.That(Modules.Rows(output, "select id, content from data").Single(), Is.EqualTo(new object[] { "1.jpg", new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 } }));
             var details = Modules.Rows(output, "select title, abbreviation, version, expanddictrefs, customcss from details").Single();
             Assert.That(details, Is.EqualTo(new object[] { "Test Dictionary", "TD", "3", 1L, System.DBNull.Value }));
             Assert.That(File.Exists(Path.Combine(folder, "test_lite.dct.mybible")), Is.False);
@@ -57,7 +46,7 @@ namespace MySword.Tests
                 settings["Dictionary"]["Fonts"] = "Semitic Modern";
                 settings["Dictionary"]["FontClasses"] = "semmod";
             });
-            var output = Convert(Config, topics.Append(new Topic(5, "Delta", @"{\rtf1{\fonttbl{\f0 Arial;}{\f1 Semitic Modern;}}\f1 abc\f0  def\par}")).ToArray());
+            var output = Convert(Config, topics.Append(new Topic(6, "Delta", @"{\rtf1{\fonttbl{\f0 Arial;}{\f1 Semitic Modern;}}\f1 abc\f0  def\par}")).ToArray());
 
             var words = Modules.Rows(output, "select word, data from dictionary where word in ('Gamma', 'Delta') order by relativeorder");
             Assert.That(words, Is.EqualTo(new[] {

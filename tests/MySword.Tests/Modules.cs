@@ -24,13 +24,6 @@ namespace MySword.Tests
             defaultSettings = File.ReadAllText(settingsFile);
         }
 
-        public static string NewFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "mysword.tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         // config holds name=value lines; a topic's Data is a string or bytes
         public static string Create(string file, string config, params Topic[] topics)
         {
@@ -90,6 +83,25 @@ namespace MySword.Tests
         public static void DefaultSettings()
         {
             File.WriteAllText(settingsFile, defaultSettings);
+        }
+    }
+
+    // each test gets a folder of its own, and the default settings back after it
+    public abstract class ModuleTests
+    {
+        protected string folder;
+
+        [SetUp]
+        public void NewFolder()
+        {
+            folder = Path.Combine(Path.GetTempPath(), "mysword.tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+        }
+
+        [TearDown]
+        public void DefaultSettings()
+        {
+            Modules.DefaultSettings();
         }
     }
 }
