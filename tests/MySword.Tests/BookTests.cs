@@ -10,6 +10,7 @@ namespace MySword.Tests
     {
         const string Config = "content.type=rtf\ntitle=Test Book\nabbrev=TB\nversion.major=1\nversion.minor=2\nlang=english\n";
         static readonly byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+
         string Convert(string config, params Topic[] topics)
         {
             var file = Modules.Create(Path.Combine(folder, "test.gbk.twm"), config, topics);

@@ -13,6 +13,7 @@ namespace MySword.Tests
             new Topic(3, "Beta", @"{\rtf1 See {\field{\*\fldinst HYPERLINK ""tw://[self]?tid=1""}{\fldrslt alpha}}\par}"),
             new Topic(4, "Gamma", "meta=_twmgc_\r\ntype=link\r\nid=3"),
             new Topic(5, "Picture", new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, "jpg") };
+
         string Convert(string config, params Topic[] topics)
         {
             var file = Modules.Create(Path.Combine(folder, "test.dct.twm"), config, topics);

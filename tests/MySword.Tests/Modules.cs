@@ -56,7 +56,6 @@ namespace MySword.Tests
 
         public static List<object[]> Rows(string file, string sql)
         {
-            SqliteConnection.ClearAllPools();
             using var connection = new SqliteConnection("Data Source=" + file + ";Mode=ReadOnly;Pooling=False");
             connection.Open();
             using var command = connection.CreateCommand();
