@@ -694,7 +694,7 @@ Rev";
                             if (italic)
                             {
                                 newdata.Append("</em>");
-                                bold = false; // hack to fix a problem with underlining
+                                italic = false;
                             }
                         }
                         // end bold

@@ -103,10 +103,11 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 			}
 
 			// Removes list-text control words, and the caps controls are applied by uppercasing
-			// the text directly, before the RTF goes to the office suite.
+			// the text directly, before the RTF goes to the office suite. The empty group in their
+			// place ends a control word just before them, which would otherwise run into the text.
 			rtf = rtf.Replace("\\listtext", "");
-			rtf = new Regex(@"\\caps1 ?(.*?)\\caps0 ?").Replace(rtf, m => m.Groups[1].Value.ToUpper());
-			rtf = new Regex(@"\\caps ?(.*?\\plain ?)").Replace(rtf, m => m.Groups[1].Value.ToUpper());
+			rtf = new Regex(@"\\caps1 ?(.*?)\\caps0 ?").Replace(rtf, m => "{}" + m.Groups[1].Value.ToUpper());
+			rtf = new Regex(@"\\caps ?(.*?)(?=\\plain)").Replace(rtf, m => "{}" + m.Groups[1].Value.ToUpper());
 			// Input without the RTF header is wrapped in a minimal document so the office suite
 			// can load it.
 			if (!rtf.StartsWith("{\\rtf1")) rtf = "{\\rtf1\n" + rtf + "\n}";
@@ -139,7 +140,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 				}
 				catch (Exception ex)
 				{
-					if (attempts < 2)
+					if (attempts < 1)
 					{
 						Console.WriteLine("Retrying save RTF " + (attempts + 1));
 						continue;
@@ -165,13 +166,14 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 					}
 					catch (Exception ex)
 					{
-						if (attempts <= MaxRetrySaveHTML)
+						if (attempts < MaxRetrySaveHTML)
 						{
 							Console.WriteLine("Retrying save as HTML " + (attempts + 1));
 							continue;
 						}
 						throw ex;
 					}
+					break;
 				}
 
 				textDoc.OODispose();
@@ -284,8 +286,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 							// Book 0 means the reference is taken from the link text: the book
 							// name before the first space is looked up in booknumber and replaced
 							// by the name from bookname.
-							pos = br.IndexOf(' ', pos);
-							br = br.Substring(pos + 1, br.Length - pos - 3);
+							br = newlinePat.Replace(br, " ");
 							pos = br.IndexOf(' ');
 							if (pos < 0) url = br; else url = br.Substring(0, pos);
 							bn = booknumber[url];
@@ -481,20 +482,20 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 					if (j < entries.Count - 1) sb.Append("\n" + @"\par " + OPENOFFICE_BREAK + @"\par" + "\n");
 				}
 				sb.Append("\n}");
+				int end = Math.Min(j + 1, entries.Count);
 
 				var t2 = ConvertRTF2MySwordViaOpenOffice(sb.ToString(), Images);
 
 				// The concatenated result is split back on the marker, so piece j belongs to
 				// entries[i] in order; a marker occurring inside an entry's own text yields extra
-				// pieces, and the j >= entries.Count guard then warns and stops consuming.
+				// pieces, and the i >= end guard then warns and stops consuming at the batch's end.
 				var arrHtml = Regex.Split(t2, OPENOFFICE_BREAK);
 				for (j = 0; j < arrHtml.Length; j++)
 				{
 					string html = arrHtml[j];
-					if (j >= entries.Count)
+					if (i >= end)
 					{
 						Console.WriteLine("Warning: " + OPENOFFICE_BREAK + " found in the content");
-						i++;
 						break;
 					}
 

@@ -162,7 +162,7 @@ namespace MySword.RTF2MySword {
             text = encodeText(text).Replace(Char.ConvertFromUtf32(0x2029), "<br/>");
             // The size is in tenths of an em relative to 10. Example: size 12 gives 1.2em.
             if ((int)style.size != 10) {
-              str.Append("<span style='font-size:").Append(style.size / 10.0).Append("em'>");
+              str.Append("<span style='font-size:").Append((style.size / 10.0).ToString(System.Globalization.CultureInfo.InvariantCulture)).Append("em'>");
             }
             var colStr = style.color != null && style.color.Length > 0;
             var bgStr = style.backgroundColor != null && style.backgroundColor.Length > 0;
@@ -342,6 +342,7 @@ namespace MySword.RTF2MySword {
                 if (numbers[p] == '*') str.Append("</li></ul>"); else str.Append("</li></ol>");
               }
               numbers = numbers.Substring(0, tp);
+              str.Append("</li>");
             } else {
               str.Append("</li>");
             }
@@ -379,10 +380,9 @@ namespace MySword.RTF2MySword {
       string bytes = entry.Substring(p + 4, 2);
       var arr = IsoEcoding.GetBytes(bytes);
       // Takes the two characters after "Size" as a little-endian 16-bit value and divides by 250
-      // (integer division). Example: bytes 0xC4,0x09 give 9*255+196 = 2491, and 2491/250 = 9. The
-      // high byte is multiplied by 255, not 256. This throws if fewer than two characters follow
-      // "Size".
-      size = (arr[1] * 255) + arr[0];
+      // (integer division). Example: bytes 0xC4,0x09 give 9*256+196 = 2500, and 2500/250 = 10.
+      // This throws if fewer than two characters follow "Size".
+      size = (arr[1] * 256) + arr[0];
       size /= 250;
       return size;
     }

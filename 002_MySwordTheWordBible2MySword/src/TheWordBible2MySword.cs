@@ -85,9 +85,9 @@ class TheWordBible2MySword
         // verse table.
         File.Copy (biblebase, outputFile, true);
         
-        StreamReader streamReader = File.OpenText (file);
+        using StreamReader streamReader = File.OpenText (file);
         
-        SqliteConnection sqlConnection = new SqliteConnection ("Data Source=" + outputFile);
+        using SqliteConnection sqlConnection = new SqliteConnection ("Data Source=" + outputFile);
         sqlConnection.Open ();
         
         DbTransaction myTransaction = sqlConnection.BeginTransaction ();
@@ -142,9 +142,9 @@ class TheWordBible2MySword
             desc = m.Value.Substring(6).Trim();
         
         string descr = "This is a Bible";
-        // Singleline lets ".+" run to the end of the text, so "about" takes in every key after it.
-        // The replacement then joins backslash-continued lines with one space.
-        m = Regex.Match(inf, @"about=.+", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        // The value runs on over lines that end in a backslash, and stops at the first line that
+        // does not. The replacement then joins backslash-continued lines with one space.
+        m = Regex.Match(inf, @"about=(.*\\\r?\n)*.+", RegexOptions.IgnoreCase);
         if (m.Success) {
             descr = m.Value.Substring(6).Trim();
             descr = Regex.Replace(descr, @" ?\\[\r\n]+", " ");

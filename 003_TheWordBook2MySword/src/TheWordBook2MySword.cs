@@ -82,6 +82,8 @@ namespace TheWordBook2MySword
 	            {
 	                if ((int_status & 1) == 1) {
 	                    Console.WriteLine("The module data is encrypted and cannot be imported.");
+	                    mybibleSqlite.Close();
+	                    twSqlite.Close();
 	                    return;
 	                }
 	
@@ -142,8 +144,8 @@ namespace TheWordBook2MySword
                     {
                         // Each line is split at its first tab, so "Long Name\tshort" maps "Long
                         // Name" to "short". Lines with no tab, or with a tab in the first
-                        // position, are skipped. A key that repeats makes Dictionary.Add throw.
-                        twIdMap.Add(line.Substring(0,tabPos), line.Substring(tabPos+1));
+                        // position, are skipped. A key that repeats keeps its first mapping.
+                        twIdMap.TryAdd(line.Substring(0,tabPos), line.Substring(tabPos+1));
                     }
                 }
             }
@@ -441,7 +443,7 @@ namespace TheWordBook2MySword
                                     if (lastbackslash>0)
                                         modFile = file.Substring(0,lastbackslash+1);
                                     if (twIdMap.ContainsKey(module)) {
-                                        modFile += twIdMap[module];
+                                        modFile = Path.Combine(modFile, twIdMap[module]);
                                         if (!File.Exists(modFile))
                                         {
                                             Console.WriteLine("Ignored invalid link, file not found: " + modFile);
@@ -539,7 +541,7 @@ namespace TheWordBook2MySword
                         {
                             // A unique index on id or title rejects a repeated topic. The first
                             // row wins and the conversion continues. Any other error is rethrown.
-                            if (ex.Message.IndexOf("constraint violation") >= 0)
+                            if (ex.Message.IndexOf("constraint failed") >= 0)
                             {
                                 Console.WriteLine("Duplicate entry for " + topicId + ". Second entry was dropped.");
                             }
@@ -566,7 +568,7 @@ namespace TheWordBook2MySword
                             }
                             catch (Exception ex)
                             {
-                                if (ex.Message.IndexOf("constraint violation") >= 0)
+                                if (ex.Message.IndexOf("constraint failed") >= 0)
                                 {
                                     Console.WriteLine("Duplicate FTS entry for " + topicId + ". Second entry was dropped.");
                                 }
@@ -588,7 +590,7 @@ namespace TheWordBook2MySword
                             // The cursor is moved back to column 0 so each update overwrites the
                             // same console line.
                             Console.SetCursorPosition(0, Console.CursorTop);
-                            Console.Write(String.Format("{0:00}:{1:00}:{2:00}", timeSpent.TotalHours, timeSpent.Minutes, timeSpent.Seconds) + " " + recordCount + " of " + numRecords + ". Est. remaining: " + String.Format("{0:00}:{1:00}:{2:00}", timeSpentPer.TotalHours, timeSpentPer.Minutes, timeSpentPer.Seconds) + " ");
+                            Console.Write(String.Format("{0:00}:{1:00}:{2:00}", (int)timeSpent.TotalHours, timeSpent.Minutes, timeSpent.Seconds) + " " + recordCount + " of " + numRecords + ". Est. remaining: " + String.Format("{0:00}:{1:00}:{2:00}", (int)timeSpentPer.TotalHours, timeSpentPer.Minutes, timeSpentPer.Seconds) + " ");
                         }
                     }
                     entries.Clear();
@@ -599,6 +601,7 @@ namespace TheWordBook2MySword
                 Console.WriteLine("Error processing " + topicId);
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
+                throw;
             }            
             reader.Close();
             if (useOpenOffice && stopWatch != null)
@@ -747,6 +750,8 @@ namespace TheWordBook2MySword
 
             mybibleSqlite.Close();
             twSqlite.Close();
+            foreach (ExtModule extmod in extmods.Values)
+                extmod.connection.Close();
         }
 
         /// <summary>

@@ -82,6 +82,8 @@ namespace MySword.TheWordDictionary2MySword
                     if ((result & 1) == 1)
                     {
                         Console.WriteLine("The module data is encrypted and cannot be imported.");
+                        mysqlConnection.Close();
+                        thewordconnection.Close();
                         return;
                     }
                     compressed = true;
@@ -130,7 +132,7 @@ namespace MySword.TheWordDictionary2MySword
                     idx= line.IndexOf('\t');
                     if (idx>0)
                     {
-                        twIdMap.Add(line.Substring(0, idx), line.Substring(idx + 1));
+                        twIdMap.TryAdd(line.Substring(0, idx), line.Substring(idx + 1));
                     }
                 }
             }
@@ -453,7 +455,7 @@ namespace MySword.TheWordDictionary2MySword
                                     // Handle references without extension, use map if available
                                     if (twIdMap.ContainsKey(module))
                                     {
-                                        filepath += twIdMap[module];
+                                        filepath = Path.Combine(filepath, twIdMap[module]);
                                         if (!File.Exists(filepath))
                                         {
                                             Console.WriteLine("Ignored invalid link, file not found: " + filepath);
@@ -558,7 +560,7 @@ namespace MySword.TheWordDictionary2MySword
                                 else
                                 {
                                     withmetalinks = true;
-                                    content = "<p><a class='dict expand' href='d" + title.Replace("'", "''") + "'>" + title + "</a></p>";
+                                    content = "<p><a class='dict expand' href='d" + title.Replace("'", "%27") + "'>" + title + "</a></p>";
                                 }
                             }
                         }
@@ -585,7 +587,7 @@ namespace MySword.TheWordDictionary2MySword
                             }
                             catch (Exception ex)
                             {
-                                if (ex.Message.IndexOf("constraint violation") >= 0)
+                                if (ex.Message.IndexOf("constraint failed") >= 0)
                                 {
                                     // This is not supposed to happen as we should be
                                     // handling duplicates earlier
@@ -610,10 +612,10 @@ namespace MySword.TheWordDictionary2MySword
                             var t = clk.Elapsed;
                             var remaining = TimeSpan.FromMilliseconds(laststatusupdate * originalEntryCount / entryprocessed - laststatusupdate);
                             Console.SetCursorPosition(0, Console.CursorTop);
-                            Console.Write(string.Format("{0:00}:{1:00}:{2:00}", t.TotalHours, t.Minutes, t.Seconds)
+                            Console.Write(string.Format("{0:00}:{1:00}:{2:00}", (int)t.TotalHours, t.Minutes, t.Seconds)
                                 + " " + entryprocessed.ToString()
                                 + " of " + originalEntryCount.ToString()
-                                + ". Est. remaining: " + string.Format("{0:00}:{1:00}:{2:00}", remaining.TotalHours, remaining.Minutes, remaining.Seconds)
+                                + ". Est. remaining: " + string.Format("{0:00}:{1:00}:{2:00}", (int)remaining.TotalHours, remaining.Minutes, remaining.Seconds)
                                 + " ");
                         }
                     }
@@ -625,6 +627,7 @@ namespace MySword.TheWordDictionary2MySword
                 Console.WriteLine("Error processing " + word + " rel.order " + relorder);
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
+                throw;
             }
             reader.Close();
 
@@ -862,6 +865,8 @@ namespace MySword.TheWordDictionary2MySword
             mysqlConnection.Close();
 
             thewordconnection.Close();
+            foreach (var extmod in extmods.Values)
+                extmod.connection.Close();
             if (!stronglite & strong & moduleTitle == "Strong")
             {
                 new TheWordDictionary2MySword(file, true);

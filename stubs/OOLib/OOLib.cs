@@ -69,7 +69,6 @@ namespace OOLib
     public class TextDocument
     {
         internal string Source;
-        string stored;
         public bool IsDisposed { get; private set; }
 
         // writes the document to fileName through the filter named by the FilterName property;
@@ -84,9 +83,6 @@ namespace OOLib
                 else if (property.Name == "Overwrite") overwrite = (bool)property.Value;
             }
             if (File.Exists(fileName) && !overwrite) throw new IOException("File exists: " + fileName);
-            // the document cannot change after loading, so storing it again the same way gives the same file
-            string key = fileName + "|" + filter;
-            if (stored == key && File.Exists(fileName)) return;
 
             string folder = Path.GetDirectoryName(Path.GetFullPath(fileName));
             string profile = Path.Combine(Path.GetTempPath(), "OOLib-profile");
@@ -103,7 +99,6 @@ namespace OOLib
             string converted = Path.Combine(folder, Path.GetFileNameWithoutExtension(Source) + ".html");
             if (!File.Exists(converted)) throw new IOException("soffice could not store " + Source + ": " + output);
             if (Path.GetFullPath(converted) != Path.GetFullPath(fileName)) File.Move(converted, fileName, true);
-            stored = key;
         }
 
         public void OODispose()

@@ -14,7 +14,7 @@ namespace MySword.Tests
             var file = Path.Combine(folder, "kjv.nt");
             File.WriteAllLines(file, verses.Concat(new[] {
                 "short.title=KJVT", "description=King James Test", "version.major=2", "version.minor=1", "lang=en",
-                @"verse.rule=""<b>$1</b>"" ""\*(.+?)\*""", "custom.css=.red{color:#c00;}", @"about={\rtf1 A {\b test} Bible}" }));
+                @"verse.rule=""<b>$1</b>"" ""\*(.+?)\*""", @"about={\rtf1 A {\b test}\", "Bible}", "custom.css=.red{color:#c00;}" }));
 
             new TheWordBible2MySword.TheWordBible2MySword(file);
 

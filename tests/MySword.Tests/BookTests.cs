@@ -59,6 +59,23 @@ namespace MySword.Tests
         }
 
         [Test]
+        public void DropsTopicRepeatedInOtherCase()
+        {
+            var output = Convert(Config, new Topic(1, "Same", @"{\rtf1 first}"), new Topic(2, "same", @"{\rtf1 second}"), new Topic(3, "Other", @"{\rtf1 third}"));
+
+            Assert.That(Modules.Rows(output, "select id, content from journal order by relativeorder"), Is.EqualTo(new[] {
+                new object[] { "Same", "<p>first</p>" }, new object[] { "Other", "<p>third</p>" } }));
+            Assert.That(Modules.Rows(output, "select title from journalFTS").Select(row => row[0]), Is.EqualTo(new[] { "Same", "Other" }));
+        }
+
+        [Test]
+        public void FailsOnBrokenEntry()
+        {
+            // an RVF text item whose style the module never defines
+            Assert.That(() => Convert("content.type=rvf\n", new Topic(1, "Broken", Encoding.Latin1.GetBytes("0 1 0 0 0 0\r\ntext\r\n"))), Throws.Exception);
+        }
+
+        [Test]
         public void ConvertsRVFEntry()
         {
             // text styles 0 normal, 1 bold, 2 red, 3 a jump link; a centred paragraph style; a bulleted list style
@@ -73,6 +90,18 @@ namespace MySword.Tests
 
             Assert.That(Modules.Rows(output, "select content from journal").Single()[0], Is.EqualTo("<p style='text-align:center'>Centred <strong>bold</strong>" +
                 "<br/>next line <span style='color:#FF0000'>red</span></p><ul><li>item</li></ul><p>See <a class='bible' href='#b43.3.16'>John 3:16</a></p>"));
+        }
+
+        [Test, SetCulture("de-DE")]
+        public void ConvertsRVFFontSizes()
+        {
+            // text style 0 stored at ten points, 1 at twelve
+            var rvf = "StyleName\u0006\u0006Normal Size\u00C4\u0009\r\nStyleName\u0006\u0005Large Size\u00B8\u000B\r\n" +
+                "-9 0 0 0 0 0 7\r\n0 1 0 0 0 0\r\nText \r\n1 1 -1 0 0 0\r\nlarge\r\n";
+
+            var output = Convert("content.type=rvf\n", new Topic(1, "Sized", Encoding.Latin1.GetBytes(rvf)));
+
+            Assert.That(Modules.Rows(output, "select content from journal").Single()[0], Is.EqualTo("<p>Text <span style='font-size:1.2em'>large</span></p>"));
         }
 
         [TestCase(1)]

@@ -39,6 +39,24 @@ namespace MySword.Tests
         }
 
         [Test]
+        public void FollowsIdMapToModuleElsewhere()
+        {
+            var other = Modules.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "other")).FullName, "words.dct.twm"), "abbrev=OW\n", new Topic(7, "Word", "{\\rtf1 word}"));
+            File.WriteAllText(Path.Combine(folder, "TheWordIdMap.txt"), "words\t" + other + "\n");
+
+            var output = Convert(Config, new Topic(1, "Link", @"{\rtf1 See {\field{\*\fldinst HYPERLINK ""tw://dct.words?tid=7""}{\fldrslt a word}}\par}"));
+
+            Assert.That(Modules.Rows(output, "select data from dictionary").Single()[0], Is.EqualTo("<p>See <a class='dict' href='#d-OW Word'>a word</a></p>"));
+        }
+
+        [Test]
+        public void FailsOnBrokenEntry()
+        {
+            // an RVF text item whose style the module never defines
+            Assert.That(() => Convert("content.type=rvf\n", new Topic(1, "Broken", System.Text.Encoding.Latin1.GetBytes("0 1 0 0 0 0\r\ntext\r\n"))), Throws.Exception);
+        }
+
+        [Test]
         public void ExpandsMetaLinksAndWritesFontCSS()
         {
             Modules.Settings(settings =>

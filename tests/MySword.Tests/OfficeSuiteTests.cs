@@ -32,6 +32,16 @@ namespace MySword.Tests
         }
 
         [Test]
+        public void ConvertsBookNameLinkAndCapsUntilPlain()
+        {
+            var html = NewConverter().ConvertRTF2MySwordViaOpenOffice(Header + @"\pard See {\field{\*\fldinst HYPERLINK ""tw://bible.*?id=0.2.3""}{\fldrslt Ge 2:3}}.\par
+\pard\b\caps loud \plain quiet\par}");
+
+            Assert.That(html, Does.Contain("<a class='bible' href='#bGen 2:3'>Gen 2:3</a>"));
+            Assert.That(html, Does.Contain("<b>LOUD </b>quiet"));
+        }
+
+        [Test]
         public void ConvertsBatchIntoOnePartPerEntry()
         {
             var converter = NewConverter();

@@ -18,5 +18,11 @@ namespace MySword.Tests
         {
             return Convert(rtf);
         }
+
+        [Test]
+        public void EndsItalicInsideBold()
+        {
+            Assert.That(Convert(@"\b Bold \i both\i0  bold\b0  plain\par Next\par"), Is.EqualTo("<p><strong>Bold <em>both</em> bold</strong> plain</p><p>Next</p>"));
+        }
     }
 }
