@@ -256,7 +256,7 @@ Rev";
             double indent = 0;
             bold = false;
             italic = false;
-            var spat = new Regex(@"^\d+$");
+            var digitsPat = new Regex(@"^\d+$");
             bool paragraphopen = false;
             bool newtable = false; // indicates that we are between a \trowd and a \row
             bool tableopen = false; // indicates we have an open table tag
@@ -300,13 +300,13 @@ Rev";
             data = linksimplifypat.Replace(data, m => " " + m.Groups[1].Value);
 
             // do some preprocessing to simplify the tags we must read
-            for (int key = 0; key < 5; key++)
+            for (int pass = 0; pass < 5; pass++)
             {
-                #region while key<=1 find all hyperlinks tags (taglinkpat) otherwise find all tags (tagspat) and carry out conversions
+                #region while pass<=1 find all hyperlinks tags (taglinkpat) otherwise find all tags (tagspat) and carry out conversions
                 paragraphopen = false; // hack to fix \par tags that appears at the end of lea tables
                 MatchCollection ms = null;
                 // find all links
-                if (key <= 1) ms = taglinkpat.Matches(data);
+                if (pass <= 1) ms = taglinkpat.Matches(data);
                 // find all tags
                 else ms = tagspat.Matches(data);
 
@@ -715,7 +715,7 @@ Rev";
                         else if (tag.StartsWith("\\li"))
                         {
                             var i = tag.Substring(3);
-                            if (spat.IsMatch(i)) indent = Convert.ToInt32(i) / 200.0;
+                            if (digitsPat.IsMatch(i)) indent = Convert.ToInt32(i) / 200.0;
                         }
                         // write bold or italic normal and beginning paragraph
                         else if (tag == "\\plain")

@@ -442,8 +442,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 			// Collapses line breaks and the spaces around them to one space, so the entry comes
 			// out as one line.
 			html = newlinePat.Replace(html, " ");
-			string s2 = html.Trim();
-			return s2;
+			return html.Trim();
 		}
 
 		public void ConvertRTF2MySwordViaOpenOffice(List<Entry> entries, List<Image> Images)
@@ -473,8 +472,8 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 					sb.Append(t);
 					if (j < entries.Count - 1)
 					{
-						string rtftheading2 = GetRTFColorTable(entries[j + 1].content);
-						if (rtftheading2 != rtfheading) { break; }
+						string rtfheading2 = GetRTFColorTable(entries[j + 1].content);
+						if (rtfheading2 != rtfheading) { break; }
 					}
 
 					// A paragraph holding only the marker string separates entries, so it survives
@@ -531,19 +530,19 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 			// Holds one character per open list level, '*' for ul and '#' for ol, innermost last,
 			// so the closing tags can be emitted in reverse order.
 			string indent = "";
-			var t = reformatParPat.Replace(text, delegate(Match m)
+			return reformatParPat.Replace(text, delegate(Match m)
 			{
 				string w = m.Groups[6].Value;
 				if (w.Length == 0)
 				{
 					string z = m.Groups[4].Value;
 					string b = m.Groups[5].Value;
-					double bef = 0.0;
-					if (m.Groups[2].Success) bef = Convert.ToDouble(m.Groups[3].Value);
+					double textIndent = 0.0;
+					if (m.Groups[2].Success) textIndent = Convert.ToDouble(m.Groups[3].Value);
 					// The nesting level comes from the left margin plus the negative hanging
 					// indent; for example margin-left 2.5em and text-indent -1.25em give (2.5 -
 					// 1.25) / 2 + 1 = 1.625, rounded to 2.
-					int aef = (int)Math.Round((Convert.ToDouble(m.Groups[1].Value) + bef) / 2 + 1);
+					int level = (int)Math.Round((Convert.ToDouble(m.Groups[1].Value) + textIndent) / 2 + 1);
 					char ch = '*';
 					// A single-character marker is a bullet and opens ul; longer markers such as
 					// "1." or "(a)" open ol.
@@ -551,7 +550,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 					string prefix = z.Replace("(", "").Replace(")", "").Replace(".", "");
 					// A deeper level opens only one new list, even when the level jumps by more
 					// than one.
-					if (aef > indent.Length)
+					if (level > indent.Length)
 					{
 						indent += ch;
 						string s = "<ul>";
@@ -565,15 +564,15 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 						}
 						return s + "<li>" + b + "</li>";
 					}
-					else if (aef < indent.Length)
+					else if (level < indent.Length)
 					{
 						string s = "";
-						for (int i = indent.Length - 1; i >= aef; i--)
+						for (int i = indent.Length - 1; i >= level; i--)
 						{
 							char ch2 = indent[i];
 							s += ch2 == '*' ? "</ul>" : "</ol>";
 						}
-						indent = indent.Substring(0, aef);
+						indent = indent.Substring(0, level);
 						return s + "\n<li>" + b + "</li>";
 					}
 					else
@@ -588,7 +587,7 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 							string s = ch2 == '*' ? "</ul>" : "</ol>";
 							// Same level with a different list kind: the innermost list is closed
 							// and replaced by one of the new kind.
-							indent = indent.Substring(0, aef - 1) + ch;
+							indent = indent.Substring(0, level - 1) + ch;
 							string s2 = "<ul>";
 							if (ch == '#')
 							{
@@ -616,7 +615,6 @@ ol.li-lro-par2 > li:before { counter-increment:li10; content: '(' counter(li10, 
 					else return w;
 				}
 			});
-			return t;
 		}
 
 		/// <summary>

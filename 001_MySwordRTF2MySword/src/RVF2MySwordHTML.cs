@@ -7,18 +7,18 @@ namespace MySword.RTF2MySword {
    class RVF2MySwordHTML {
       public bool RVFColor = true;
       public bool RVFFontSize = true;
-      private Encoding IsoEcoding = Encoding.GetEncoding("ISO-8859-1"); // 28591
+      private Encoding IsoEncoding = Encoding.GetEncoding("ISO-8859-1"); // 28591
 
       public string ConvertRVF2MySword(string rvf, List<Image> Images) {
-        var hex = rvf;
+        var content = rvf;
         string styles = "";
-        // The 15-character marker ends the style header. The body text starts right after it, so p
+        // The 14-character marker ends the style header. The body text starts right after it, so p
         // + 15 skips the marker and its trailing character. If the marker is missing, styles stays
         // empty and the whole input is read as body.
-        int p = hex.IndexOf("-9 0 0 0 0 0 7"); // end of StyleTemplate in Header
+        int p = content.IndexOf("-9 0 0 0 0 0 7"); // end of StyleTemplate in Header
         if (p > 0) {
-          styles = hex.Substring(0, p);
-          hex = hex.Substring(p + 15);
+          styles = content.Substring(0, p);
+          content = content.Substring(p + 15);
         }
         // if no p>0 then something is wrong!
 
@@ -88,7 +88,7 @@ namespace MySword.RTF2MySword {
         var RVFTextEntryNumbering = new Regex(@"-?\d+( -?\d+)+");
         var RVFTextEntryImageDelim = new [] { '|', '\r', '"' };
         var RVFTextEntryHypertextDelim = new [] { '#', '\r', '"' };
-        var RVFEntries = RVFTextEntry.Matches(hex);
+        var RVFEntries = RVFTextEntry.Matches(content);
         var numbers = "";
         if (RVFEntries.Count > 0) {
           var str = new StringBuilder();
@@ -98,9 +98,9 @@ namespace MySword.RTF2MySword {
             var next = match.NextMatch();
             var next_i = match.Index + match.Length;
             if (next == null || !next.Success) {
-              if (next_i < hex.Length) text = hex.Substring(next_i);
+              if (next_i < content.Length) text = content.Substring(next_i);
             } else {
-              if (next_i < next.Index) text = hex.Substring(next_i, next.Index - next_i);
+              if (next_i < next.Index) text = content.Substring(next_i, next.Index - next_i);
             }
 
             var attribs = RVFTextEntryNumbering.Match(entry).Value.Split(new char[] { ' ' });
@@ -161,7 +161,7 @@ namespace MySword.RTF2MySword {
             }
             text = encodeText(text).Replace(Char.ConvertFromUtf32(0x2029), "<br/>");
             // The size is in tenths of an em relative to 10. Example: size 12 gives 1.2em.
-            if ((int)style.size != 10) {
+            if (style.size != 10) {
               str.Append("<span style='font-size:").Append((style.size / 10.0).ToString(System.Globalization.CultureInfo.InvariantCulture)).Append("em'>");
             }
             var colStr = style.color != null && style.color.Length > 0;
@@ -240,7 +240,7 @@ namespace MySword.RTF2MySword {
             if (colStr | bgStr) {
               str.Append("</span>");
             }
-            if ((int)style.size != 10) {
+            if (style.size != 10) {
               str.Append("</span>");
             }
 
@@ -319,15 +319,15 @@ namespace MySword.RTF2MySword {
               str.Append("</p>");
               paraStarted = false;
             }
-            var nryut = entry.Split(' ');
-            var pwc = 6;
+            var listFields = entry.Split(' ');
+            var styleField = 6;
             // In the ") " form the split has one more field, so the list fields shift by one.
-            if (entry.StartsWith(") ")) pwc++;
-            var nr = Convert.ToInt32(nryut[pwc]) - 1;
+            if (entry.StartsWith(") ")) styleField++;
+            var nr = Convert.ToInt32(listFields[styleField]) - 1;
             if (nr < 0) nr = 0;
             // tp is the 1-based list depth. It is compared with the number of open levels to
             // decide whether to open, close or continue a level.
-            var tp = Convert.ToInt32(nryut[pwc + 1]) + 1;
+            var tp = Convert.ToInt32(listFields[styleField + 1]) + 1;
             var lsb = numberIsDefault;
             // With no matching list style, numberIsDefault decides between bullets and numbers.
             if (nr < ListStyleItems.Count) lsb = ListStyleItems[nr].Bullets;
@@ -355,18 +355,18 @@ namespace MySword.RTF2MySword {
           if (numbers[p] == '*') str.Append("</li></ul>");
           else str.Append("</li></ol>");
         }
-        hex = str.ToString();
+        content = str.ToString();
         
         // Trims a trailing line break inside the last paragraph. 9 is the length of "<br/></p>".
-        if (hex.EndsWith("<br/></p>")) hex = hex.Substring(0, hex.Length - 9) + "</p>";
-        hex = hex.Replace("<p><br/>", "<p>");
+        if (content.EndsWith("<br/></p>")) content = content.Substring(0, content.Length - 9) + "</p>";
+        content = content.Replace("<p><br/>", "<p>");
         if (RVFColor) {
           // Plain blue around a link is removed, which leaves the link's own styling.
           var bluepart = new Regex(@"<span style='color:#0000FF'>(<a .+?</a>)</span>");
-          hex = bluepart.Replace(hex, m => m.Groups[1].Value);
+          content = bluepart.Replace(content, m => m.Groups[1].Value);
         }
       }
-      return hex;
+      return content;
     }
 
     private static string encodeText(string text) {
@@ -378,7 +378,7 @@ namespace MySword.RTF2MySword {
       if (p == -1) return 10;
       int size = 10;
       string bytes = entry.Substring(p + 4, 2);
-      var arr = IsoEcoding.GetBytes(bytes);
+      var arr = IsoEncoding.GetBytes(bytes);
       // Takes the two characters after "Size" as a little-endian 16-bit value and divides by 250
       // (integer division). Example: bytes 0xC4,0x09 give 9*256+196 = 2500, and 2500/250 = 10.
       // This throws if fewer than two characters follow "Size".
@@ -412,7 +412,7 @@ namespace MySword.RTF2MySword {
         }
         // Each of the 3 characters becomes one ISO-8859-1 byte, written out as two hex digits.
         var bytes = entry.Substring(p + cLen + 1, 3);
-        var arr = IsoEcoding.GetBytes(bytes);
+        var arr = IsoEncoding.GetBytes(bytes);
         return "#" + byteToHex(arr);
       }
       return null;
@@ -421,7 +421,7 @@ namespace MySword.RTF2MySword {
     public static string byteToHex(byte[] bytes) {
       StringBuilder builder = new StringBuilder();
       foreach (byte b in bytes) {
-        int i = (int)b & 0xFF;
+        int i = b & 0xFF;
         string hex = i.ToString("X2");
         builder.Append(hex);
       }
