@@ -31,7 +31,7 @@ namespace TheWordBook2MySword
             return parameter;
         }
 
-        private Encoding IsoEcoding = Encoding.GetEncoding("ISO-8859-1");
+        private Encoding IsoEncoding = Encoding.GetEncoding("ISO-8859-1");
         private Encoding RTFLinkEncoding = Encoding.GetEncoding("Windows-1252");
         private Regex twUTF8Links = new Regex("\"tw://(.*?)\\\\'(.*?)\"",RegexOptions.Singleline);
         private Regex utf8Escape = new Regex("(\\\\'([0-9a-f]{2}))+");
@@ -46,8 +46,7 @@ namespace TheWordBook2MySword
             // must contain a dot.
             string fn = file.Substring(0, file.IndexOf(
 				'.', file.LastIndexOfAny(new[] { '\\', '/' }) + 1));
-            string outFile = fn;
-            outFile += ".bok.mybible";
+            string outFile = fn + ".bok.mybible";
             // The output file is removed first because the CREATE TABLE and CREATE UNIQUE INDEX
             // statements below fail if the tables already exist.
             if (File.Exists(outFile))
@@ -216,13 +215,13 @@ namespace TheWordBook2MySword
             convRTF2MySword.RTFFontSize = cfgRTF.GetValue<bool>("FontSize");
             var cfgRTF2HTML = config.GetSection("RTF2HTMLViaOpenOffice");
             bool useOpenOffice = cfgRTF2HTML.GetValue<bool>("Enabled");
-            int groupComment = 1;
+            int groupCount = 1;
             int numRecords = 0;
             if (useOpenOffice)
             {
                 // When the OpenOffice path is on, up to GroupCount entries are gathered and
                 // converted together. The topic count is read only to drive the progress estimate.
-                groupComment = cfgRTF2HTML.GetValue<int>("GroupCount");
+                groupCount = cfgRTF2HTML.GetValue<int>("GroupCount");
 	            var rtfOpenOfficeConverter = convRTF2MySword.rtfOO2MySword;
 	            rtfOpenOfficeConverter.ReformatHTMLList = cfgRTF2HTML.GetValue<bool>("ReformatLists");
                 rtfOpenOfficeConverter.CleanFonts = cfgRTF2HTML.GetValue<bool>("CleanFont");
@@ -259,9 +258,9 @@ namespace TheWordBook2MySword
                     string topicContentType = "";
                     string entryContent = "";
                     byte[] entryBlob = null;
-                    // This fills a batch of up to groupComment entries. With the default of 1,
+                    // This fills a batch of up to groupCount entries. With the default of 1,
                     // each pass handles a single topic.
-                    while (entries.Count < groupComment && reader.Read())
+                    while (entries.Count < groupCount && reader.Read())
                     {
                         topicId = reader.GetString(0).Trim();
                         int relOrder = reader.GetInt32(2);
@@ -324,7 +323,7 @@ namespace TheWordBook2MySword
                         entry.relativeorder = relOrder;
                         entry.hidden = hidden;
                         entry.blob = entryBlob;
-                        if (useOpenOffice && topicContentType != "rtf" && groupComment > 1)
+                        if (useOpenOffice && topicContentType != "rtf" && groupCount > 1)
                         {
                             // A group larger than 1 is converted in a single OpenOffice pass, so
                             // every entry in it must be RTF.
@@ -579,18 +578,18 @@ namespace TheWordBook2MySword
                         recordCount++;
 						// A progress line is printed at most every TIMER_UPDATE_SECONDS seconds,
 						// and only after half a group has been processed.
-						if (stopWatch != null && recordCount >= groupComment/2 && 
+						if (stopWatch != null && recordCount >= groupCount/2 && 
 							stopWatch.ElapsedMilliseconds > updateTimer + TIMER_UPDATE_SECONDS*1000)
                         {
                             updateTimer = stopWatch.ElapsedMilliseconds;
                             TimeSpan timeSpent = stopWatch.Elapsed;
                             // Remaining time is elapsed × total ÷ done − elapsed. For example, 10
                             // s for 100 of 400 gives 40 − 10 = 30 s.
-                            var timeSpentPer = TimeSpan.FromMilliseconds(updateTimer * numRecords / recordCount - updateTimer);
+                            var timeRemaining = TimeSpan.FromMilliseconds(updateTimer * numRecords / recordCount - updateTimer);
                             // The cursor is moved back to column 0 so each update overwrites the
                             // same console line.
                             Console.SetCursorPosition(0, Console.CursorTop);
-                            Console.Write(String.Format("{0:00}:{1:00}:{2:00}", (int)timeSpent.TotalHours, timeSpent.Minutes, timeSpent.Seconds) + " " + recordCount + " of " + numRecords + ". Est. remaining: " + String.Format("{0:00}:{1:00}:{2:00}", (int)timeSpentPer.TotalHours, timeSpentPer.Minutes, timeSpentPer.Seconds) + " ");
+                            Console.Write(String.Format("{0:00}:{1:00}:{2:00}", (int)timeSpent.TotalHours, timeSpent.Minutes, timeSpent.Seconds) + " " + recordCount + " of " + numRecords + ". Est. remaining: " + String.Format("{0:00}:{1:00}:{2:00}", (int)timeRemaining.TotalHours, timeRemaining.Minutes, timeRemaining.Seconds) + " ");
                         }
                     }
                     entries.Clear();
@@ -630,7 +629,7 @@ namespace TheWordBook2MySword
             string description = fn;
             bool strong = false;
             string comments = fn;
-            string about = null;
+            string author = null;
             string version = "";
             DateTime? versionDate = null;
             string publishDate = null;
@@ -670,7 +669,7 @@ namespace TheWordBook2MySword
                             strong = val.Equals("1");
                             break;
                         case "author":
-                            about = val;
+                            author = val;
                             break;
                         case "version.major":
                             version = val;
@@ -726,7 +725,7 @@ namespace TheWordBook2MySword
             CreateParameter(myBibleJournalCmd, "@description", description);
             CreateParameter(myBibleJournalCmd, "@comments", comments);
             CreateParameter(myBibleJournalCmd, "@abbreviation", detailName);
-            CreateParameter(myBibleJournalCmd, "@author", about);
+            CreateParameter(myBibleJournalCmd, "@author", author);
             CreateParameter(myBibleJournalCmd, "@version", version);
             CreateParameter(myBibleJournalCmd, "@versiondate", versionDate);
             CreateParameter(myBibleJournalCmd, "@publishdate", publishDate);
@@ -762,12 +761,12 @@ namespace TheWordBook2MySword
         private string decompress(byte[] data) {
             Stream strm = new MemoryStream(data);
             ZLibStream zlib = new ZLibStream(strm, CompressionMode.Decompress);
-            StreamReader reader = new StreamReader(zlib, IsoEcoding);
+            StreamReader reader = new StreamReader(zlib, IsoEncoding);
             return reader.ReadToEnd();
         }
 
         private string fixRTFUTF8Links(string text) {
-            string result = twUTF8Links.Replace(text, delegate(Match m)
+            return twUTF8Links.Replace(text, delegate(Match m)
             {
                 string value = m.Value;
                 value = utf8Escape.Replace(value, delegate(Match m1) {
@@ -777,22 +776,20 @@ namespace TheWordBook2MySword
                 });
                 return value;
             });
-            return result;
         }
 
         private string fixRTFUTF8LinksOpenOffice(string text)
         {
-            string result = twUTF8Links.Replace(text, delegate (Match m)
+            return twUTF8Links.Replace(text, delegate (Match m)
             {
                 string value = m.Value;
                 value = utf8Escape.Replace(value, delegate (Match m1)
                 {
                     var tmp = new StringBuilder();
                     string value = System.Text.Encoding.UTF8.GetString(RTF2MySwordHTML.StringToByteArray(m1.Value.Replace("\\'", "")));
-                    string str = value;
-                    for (int i = 0; i < str.Length; i++)
+                    for (int i = 0; i < value.Length; i++)
                     {
-                        char c = str[i];
+                        char c = value[i];
                         tmp.Append('\\').Append('u');
                         tmp.Append((int)c);
                         tmp.Append(' ');
@@ -801,7 +798,6 @@ namespace TheWordBook2MySword
                 });
                 return value;
             });
-            return result;
         }
 
         private static string GetBlobAsString(DbDataReader reader, int field)
@@ -809,7 +805,7 @@ namespace TheWordBook2MySword
             if (reader.IsDBNull(field))
                 return "";
 
-            var blob = (object)reader.GetValue(field);
+            var blob = reader.GetValue(field);
             if (blob.GetType().Name == "Byte[]")
             {
                 byte[] item = (byte[])blob;
@@ -818,7 +814,7 @@ namespace TheWordBook2MySword
                 {
                     // Each byte becomes the character with the same code, which is the same
                     // byte-for-byte mapping as ISO-8859-1.
-                    value.Append(char.ConvertFromUtf32((int)num));
+                    value.Append(char.ConvertFromUtf32(num));
                 }
                 return value.ToString();
             }
