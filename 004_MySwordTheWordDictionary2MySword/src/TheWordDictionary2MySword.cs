@@ -34,7 +34,7 @@ namespace MySword.TheWordDictionary2MySword
             command.Parameters.Add(parameter);
             return parameter;
         }
-        private Encoding IsoEcoding = Encoding.GetEncoding("ISO-8859-1");
+        private Encoding IsoEncoding = Encoding.GetEncoding("ISO-8859-1");
         private Encoding RTFLinkEncoding = Encoding.GetEncoding("Windows-1252");
         private Regex twUTF8Links = new Regex("\"tw://(.*?)\\\\'(.*?)\"", RegexOptions.Singleline);
         private Regex utf8Escape = new Regex("(\\\\'([0-9a-f]{2}))+");
@@ -57,8 +57,8 @@ namespace MySword.TheWordDictionary2MySword
                 File.Delete(outputFile);
             var thewordconnection = new SqliteConnection("Data Source=" + file);
             thewordconnection.Open();
-            var mysqlConnection = new SqliteConnection("Data Source=" + outputFile);
-            mysqlConnection.Open();
+            var mySwordConnection = new SqliteConnection("Data Source=" + outputFile);
+            mySwordConnection.Open();
             var command = thewordconnection.CreateCommand();
             command.CommandText = "select value from config where name='content.type'";
             string contentType = "";
@@ -82,7 +82,7 @@ namespace MySword.TheWordDictionary2MySword
                     if ((result & 1) == 1)
                     {
                         Console.WriteLine("The module data is encrypted and cannot be imported.");
-                        mysqlConnection.Close();
+                        mySwordConnection.Close();
                         thewordconnection.Close();
                         return;
                     }
@@ -109,8 +109,8 @@ namespace MySword.TheWordDictionary2MySword
             comlookup.CommandText = "select subject from topics where id=@id";
             var comid = CreateParameter(comlookup, "@id", 0);
 
-            var hr = new Regex("<a class='dict' href='#d(tid=)?(\\d+)(#[^']+)?'>(tid=)?(.+?)</a>");
-            var rl = new Regex("<a class='ref' href='rtw://(bk|dct|cmt|bible)\\.([^?]+)\\?(.+?)'>(.+?)</a>", RegexOptions.Singleline);
+            var twDictLinks = new Regex("<a class='dict' href='#d(tid=)?(\\d+)(#[^']+)?'>(tid=)?(.+?)</a>");
+            var twRefLinks = new Regex("<a class='ref' href='rtw://(bk|dct|cmt|bible)\\.([^?]+)\\?(.+?)'>(.+?)</a>", RegexOptions.Singleline);
             var extmods = new Dictionary<String, ExtModule>();
 
             // For TheWord links, sometimes the referenced file has no extension so files cannot
@@ -137,12 +137,12 @@ namespace MySword.TheWordDictionary2MySword
                 }
             }
 
-            var rt = new Regex("<a class='dict' href='#dt=(.+?)'>(.+?)</a>", RegexOptions.Singleline);
+            var twDictToDictLinks = new Regex("<a class='dict' href='#dt=(.+?)'>(.+?)</a>", RegexOptions.Singleline);
 
-            var tran = mysqlConnection.BeginTransaction();
+            var tran = mySwordConnection.BeginTransaction();
 
             // Create 'dictionary' and 'details' table
-            var comm = mysqlConnection.CreateCommand();
+            var comm = mySwordConnection.CreateCommand();
             comm.CommandText = @"Create table dictionary(
                 relativeorder INTEGER,
                 word TEXT primary key collate nocase,
@@ -170,7 +170,7 @@ namespace MySword.TheWordDictionary2MySword
             comm.ExecuteNonQuery();
 
             // Create dictionary element insert command
-            var dictentryinsert = mysqlConnection.CreateCommand();
+            var dictentryinsert = mySwordConnection.CreateCommand();
             dictentryinsert.CommandText = @"Insert into dictionary(relativeorder, word, data)
                 values(@relativeorder, @word, @data)";
             var parmWord = CreateParameter(dictentryinsert, "@word", "");
@@ -178,7 +178,7 @@ namespace MySword.TheWordDictionary2MySword
             var parmRelOrder = CreateParameter(dictentryinsert, "@relativeorder", 0);
 
             // Create dictionary element update command (for duplicate entries)
-            var dictentryupdate = mysqlConnection.CreateCommand();
+            var dictentryupdate = mySwordConnection.CreateCommand();
             dictentryupdate.CommandText = @"Update dictionary set data = data || @data
                 where word = @word";
             var parmKey = CreateParameter(dictentryupdate, "@word", "");
@@ -192,7 +192,7 @@ namespace MySword.TheWordDictionary2MySword
                 section.GetValue<string>("FontClasses")
             );
 
-            var hyperlinkEncoder = section.GetValue<bool>("ExpandMetaLink");
+            var expandMetaLink = section.GetValue<bool>("ExpandMetaLink");
 
             section = iniConfig.GetSection("RTF");
             var encName = section.GetValue<string>("EncodingContent");
@@ -221,8 +221,8 @@ namespace MySword.TheWordDictionary2MySword
                 originalEntryCount = Convert.ToInt32(commcount.ExecuteScalar());
             }
 
-            var removeEmptyAnchorAndMPrefix = new Regex(@"^(</[a-z]+>\s*)*(<p[^>]*>\s*(<br/?>\s*)*</p>\s*)*", RegexOptions.IgnoreCase);
-            var removeEmptyParaAtAnchorEnd = new Regex(@"(<p[^>]*>(<br/?>|\s)*\s*</p>\s*)*(<[a-z][^>]*(?<!/)>\s*)*$", RegexOptions.IgnoreCase);
+            var headerOfEntryRegex = new Regex(@"^(</[a-z]+>\s*)*(<p[^>]*>\s*(<br/?>\s*)*</p>\s*)*", RegexOptions.IgnoreCase);
+            var footerOfEntryRegex = new Regex(@"(<p[^>]*>(<br/?>|\s)*\s*</p>\s*)*(<[a-z][^>]*(?<!/)>\s*)*$", RegexOptions.IgnoreCase);
 
             int entryprocessed = 0;
             var entrieswithduplicates = new HashSet<string>();
@@ -244,7 +244,7 @@ namespace MySword.TheWordDictionary2MySword
             {
                 while (true)
                 {
-                    string contentType2 = ""; // rtf or rvf or jpg or png (currently not handled, assumes rtf)
+                    string topicContentType = ""; // rtf or rvf or jpg or png (currently not handled, assumes rtf)
                     string content;
                     byte[]? blob = null;
 
@@ -255,25 +255,25 @@ namespace MySword.TheWordDictionary2MySword
                         relorder = reader.GetInt32(4);
                         content = "";
                         blob = null;
-                        contentType2 = contentType;
-                        var contentType3 = "";
+                        topicContentType = contentType;
+                        var entryContentType = "";
                         if (!reader.IsDBNull(2))
-                            contentType3 = reader.GetString(2);
+                            entryContentType = reader.GetString(2);
 
-                        if (contentType3 == "jpg" || contentType3 == "png" || (contentType3 == "" && (contentType2 == "jpg" || contentType2 == "png")))
+                        if (entryContentType == "jpg" || entryContentType == "png" || (entryContentType == "" && (topicContentType == "jpg" || topicContentType == "png")))
                         {
                             // Image entry
                             content = "";
                             var obj = reader.GetValue(3);
                             if (obj.GetType().Name == "Byte[]")
                                 blob = (byte[])obj;
-                            if (contentType3 != "")
-                                contentType2 = contentType3;
+                            if (entryContentType != "")
+                                topicContentType = entryContentType;
                         }
-                        else if (contentType2 != "rvf" || contentType3 == "rtf")
+                        else if (topicContentType != "rvf" || entryContentType == "rtf")
                         {
                             // RTF format entry or TheWord override RTF entry within RVF (pagebreak)
-                            if (contentType3 != "rvf")
+                            if (entryContentType != "rvf")
                             {
                                 if (reader.IsDBNull(1))
                                 {
@@ -285,7 +285,7 @@ namespace MySword.TheWordDictionary2MySword
                                     content = decompress((byte[])reader.GetValue(3));
                                 else
                                     content = reader.GetString(1);
-                                contentType2 = "rtf";
+                                topicContentType = "rtf";
                             }
                             else
                             {
@@ -294,7 +294,7 @@ namespace MySword.TheWordDictionary2MySword
                                     content = decompress((byte[])reader.GetValue(3));
                                 else
                                     content = GetBlobAsString(reader, 3);
-                                contentType2 = "rvf";
+                                topicContentType = "rvf";
                             }
                         }
                         else
@@ -309,7 +309,7 @@ namespace MySword.TheWordDictionary2MySword
                                 content = content.Substring(0, p);
                         }
 
-                        if (contentType2 != "rvf")
+                        if (topicContentType != "rvf")
                         {
                             // Handle UTF8 encoded links
                             if (!useOpenOffice)
@@ -322,7 +322,7 @@ namespace MySword.TheWordDictionary2MySword
                         entry.content = content;
                         entry.relativeorder = relorder;
                         entry.blob = blob;
-                        if (useOpenOffice && contentType2 != "rtf" && groupCount>1)
+                        if (useOpenOffice && topicContentType != "rtf" && groupCount>1)
                         {
                             // For command line converter, group count is set to 1
                             // Not possible to handle several entries together, if they're not all RTF
@@ -344,12 +344,12 @@ namespace MySword.TheWordDictionary2MySword
                     if (blob != null)
                     {
                         // Image entry, 'jpg' or 'png'
-                        content = rtf2html.ConvertBlob2MySword(blob, contentType2);
+                        content = rtf2html.ConvertBlob2MySword(blob, topicContentType);
                         entries[0].content = content;
                     }
                     else
                     {
-                        if (contentType2 != "rvf")
+                        if (topicContentType != "rvf")
                         {
                             // entries in RTF (includes RVF override)
                             if (useOpenOffice)
@@ -375,11 +375,11 @@ namespace MySword.TheWordDictionary2MySword
                         word = entry.key;
                         content = entry.content;
                         relorder = entry.relativeorder;
-                        content = removeEmptyAnchorAndMPrefix.Replace(content, "");
-                        content = removeEmptyParaAtAnchorEnd.Replace(content, "");
+                        content = headerOfEntryRegex.Replace(content, "");
+                        content = footerOfEntryRegex.Replace(content, "");
 
                         // Reformat hyperrefs
-                        var m = hr.Matches(content);
+                        var m = twDictLinks.Matches(content);
                         if (m.Count > 0)
                         {
                             var newcontent = new StringBuilder();
@@ -395,18 +395,18 @@ namespace MySword.TheWordDictionary2MySword
                                 var title = (String?)comlookup.ExecuteScalar();
                                 if (title != null && title.Length > 0)
                                 {
-                                    String visiblettitle = m2.Groups[5].Value;
+                                    String visibletitle = m2.Groups[5].Value;
                                     var refvalue = m2.Groups[3].Value; // #reftitle
                                     if (refvalue.Length > 0)
                                     {
                                         title += refvalue;
                                     }
 
-                                    if (m2.Groups[4].Value=="tid=") visiblettitle = title;
+                                    if (m2.Groups[4].Value=="tid=") visibletitle = title;
 
                                     // Replace character(s) that would break URI parsing in the getHanldeHyperLink in Dictionary.pas
                                     title = title.Replace("%", "%25").Replace("'", "%27").Replace(">", "%3E");
-                                    newcontent.Append("<a class='dict' href='#d" + title + "'>" + visiblettitle + "</a>");
+                                    newcontent.Append("<a class='dict' href='#d" + title + "'>" + visibletitle + "</a>");
                                 }
                                 else
                                     Console.WriteLine("Ignored invalid link: " + m2.Groups[0].ToString());
@@ -421,7 +421,7 @@ namespace MySword.TheWordDictionary2MySword
                         }
 
                         // Process other entry types, bible, dictionary, commentaries and journals
-                        content = rl.Replace(content, m =>
+                        content = twRefLinks.Replace(content, m =>
                         {
                             var type = m.Groups[1].Value;
                             var module = m.Groups[2].Value;
@@ -433,7 +433,7 @@ namespace MySword.TheWordDictionary2MySword
                             if (type == "bible")
                             {
                                 // Handle bible reference.
-                                // Fromat is rtw://bible.file'bible_name?Btttt.ccc.vvv.qqq'
+                                // Format is rtw://bible.file'bible_name?Btttt.ccc.vvv.qqq'
                                 // Translate to #btttt.ccc.vvv.qqq
                                 string mappedModule = module;
                                 if (twIdMap.ContainsKey(module))
@@ -532,7 +532,7 @@ namespace MySword.TheWordDictionary2MySword
                         });
 
                         // Internal links
-                        content = rt.Replace(content, m =>
+                        content = twDictToDictLinks.Replace(content, m =>
                         {
                             var val = m.Groups[1].Value;
 
@@ -553,7 +553,7 @@ namespace MySword.TheWordDictionary2MySword
                             var title = (String?)comlookup.ExecuteScalar();
                             if (title != null && title.Length > 0)
                             {
-                                if (hyperlinkEncoder)
+                                if (expandMetaLink)
                                 {
                                     content = "TheWordMetaLink\t" + title;
                                 }
@@ -631,21 +631,21 @@ namespace MySword.TheWordDictionary2MySword
             }
             reader.Close();
 
-            // For OpenLink option, 'hyperlinkEncoder', need to resolve the links
-            if (hyperlinkEncoder)
+            // For the ExpandMetaLink option, need to resolve the links
+            if (expandMetaLink)
             {
-                var hlencr = new Regex("TheWordMetaLink\\t([^<]+)");
-                dictentryupdate = mysqlConnection.CreateCommand();
+                var metaLinkPat = new Regex("TheWordMetaLink\\t([^<]+)");
+                dictentryupdate = mySwordConnection.CreateCommand();
                 dictentryupdate.CommandText = @"Update dictionary set data = @data
                     where word = @word";
                 parmKey = CreateParameter(dictentryupdate, "@word", "");
                 parmData2 = CreateParameter(dictentryupdate, "@data", "");
 
-                comlookup = mysqlConnection.CreateCommand();
+                comlookup = mySwordConnection.CreateCommand();
                 comlookup.CommandText = "select data from dictionary where word=@word";
                 comid = CreateParameter(comlookup, "@word", "");
 
-                command = mysqlConnection.CreateCommand();
+                command = mySwordConnection.CreateCommand();
                 command.CommandText = @"select word, data from dictionary
                     where data like 'TheWordMetaLink%'
                     order by relativeorder";
@@ -656,7 +656,7 @@ namespace MySword.TheWordDictionary2MySword
                     var str = reader.GetString(1);
                     int count = 0;
                     var prevResult = "";
-                    str = hlencr.Replace(str, m =>
+                    str = metaLinkPat.Replace(str, m =>
                     {
                         var id = m.Groups[1].Value;
                         comid.Value = id;
@@ -688,7 +688,7 @@ namespace MySword.TheWordDictionary2MySword
                 comm.ExecuteNonQuery();
                 comm.CommandText = @"CREATE UNIQUE INDEX idx_data_id on data(id)";
                 comm.ExecuteNonQuery();
-                var dbimageins = mysqlConnection.CreateCommand();
+                var dbimageins = mySwordConnection.CreateCommand();
                 dbimageins.CommandText = @"insert into data(id,filename,content)
                     values(@filename,@filename,@content)";
                 var dbimageins_id = CreateParameter(dbimageins, "@filename", "");
@@ -819,7 +819,7 @@ namespace MySword.TheWordDictionary2MySword
             description = rtf2html.ConvertRTF2MySword(description);
             notes = rtf2html.ConvertRTF2MySword(notes);
 
-            comm = mysqlConnection.CreateCommand();
+            comm = mySwordConnection.CreateCommand();
             comm.CommandText = @"Insert into details(title, abbreviation, description, comments, strong, author, version, versiondate, publishdate, publisher, creator, source, editorialcomments, language, righttoleft, customcss, expanddictrefs)
 				values(@title, @abbreviation, @description, @comments, @strong, @author, @version, @versiondate, @publishdate, @publisher, @creator, @source, @editorialcomments, @language, @rtl, @customcss, @expanddictrefs)";
             CreateParameter(comm, "@title", moduleTitle);
@@ -862,7 +862,7 @@ namespace MySword.TheWordDictionary2MySword
             comm.ExecuteNonQuery();
 
             tran.Commit();
-            mysqlConnection.Close();
+            mySwordConnection.Close();
 
             thewordconnection.Close();
             foreach (var extmod in extmods.Values)
@@ -881,21 +881,21 @@ namespace MySword.TheWordDictionary2MySword
         {
             System.IO.Stream msi = new System.IO.MemoryStream(data);
             var gs = new System.IO.Compression.ZLibStream(msi, System.IO.Compression.CompressionMode.Decompress);
-            var sr = new System.IO.StreamReader(gs, IsoEcoding);
+            var sr = new System.IO.StreamReader(gs, IsoEncoding);
             return sr.ReadToEnd();
         }
 
         /// <summary>
-        /// Convert UTF8 ecnoded hex octets with \' escape for RTF
+        /// Convert UTF8 encoded hex octets with \' escape for RTF
         /// within tw:// links, required by RTF2MySwordHTML.ConvertRTF2MySword
         /// and also by HTML encoded UTF8 links
         /// </summary>
-        /// <param name="text">The input test</param>
+        /// <param name="text">The input text</param>
         private string fixRTFUTF8Links(string text)
         {
             // Example of sequence inside the link:
             // "This is <a href=\"tw://p=Aeneas' sister\'d0\'b4\">hep</a>"
-            var ret = twUTF8Links.Replace(text, m =>
+            return twUTF8Links.Replace(text, m =>
             {
                 var newvalue = m.Value;
                 // Convert every sequence of UTF8 encoded octets into the right characters
@@ -903,20 +903,18 @@ namespace MySword.TheWordDictionary2MySword
                     Encoding.UTF8.GetString(RTF2MySwordHTML.StringToByteArray(n.Value.Replace("\\'", ""))));
                 return newvalue;
             });
-
-            return ret;
         }
         /// <summary>
-        /// Convert UTF8 ecnoded hex octets with \' escape for RTF
+        /// Convert UTF8 encoded hex octets with \' escape for RTF
         /// within tw:// links, required by OpenOffice to provide proper UTF8
         /// characters in link
         /// </summary>
-        /// <param name="text">The input test</param>
+        /// <param name="text">The input text</param>
         private string fixRTFUTF8LinksOpenOffice(string text)
         {
             // Example of sequence inside the link:
             // "This is <a href=\"tw://p=Aeneas' sister\'d0\'b4\">hep</a>"
-            var ret = twUTF8Links.Replace(text, m =>
+            return twUTF8Links.Replace(text, m =>
             {
                 var newvalue = m.Value;
                 // Convert every sequence of UTF8 encoded octets into the right characters
@@ -934,7 +932,6 @@ namespace MySword.TheWordDictionary2MySword
                 });
                 return newvalue;
             });
-            return ret;
         }
         /// <summary>
         /// Converts the value of a blob (read directly by Data reader) as a String
