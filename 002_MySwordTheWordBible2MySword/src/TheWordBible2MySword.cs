@@ -48,7 +48,6 @@ class TheWordBible2MySword
     }
     
     private Regex fontColorPat = new Regex(@"(<font color=['""](#[0-9a-f]{6})['""]>)(.+?)(</font>)", RegexOptions.IgnoreCase);
-    bool first = true;
     
     public TheWordBible2MySword(string file)
     {
@@ -251,7 +250,7 @@ class TheWordBible2MySword
         if (m.Success)
             customCss = m.Groups[1].Value.Trim ();
         
-        // appsettings.json is read from the current directory. A missing RTF:EncodingAbout makes
+        // appsettings.json is read from the program's folder. A missing RTF:EncodingAbout makes
         // GetEncoding fail, and code page names work only because Main registers the CodePages
         // provider.
         IConfigurationRoot configuration = new ConfigurationBuilder ().AddJsonFile ("appsettings.json").Build ();
@@ -447,7 +446,7 @@ class TheWordBible2MySword
         
         if (abort) {
             Console.WriteLine ("Press any key to exit...");
-            var key = Console.ReadKey (true);
+            Console.ReadKey (true);
         }
     }
 }
